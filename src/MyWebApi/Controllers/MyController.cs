@@ -217,6 +217,7 @@ namespace MyWebApi.Controllers
                             </html>";
             if (string.IsNullOrWhiteSpace(emailtoken))
             {
+                ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, "Missing email or token.", 400, from_catch_block: false);
                 return BadRequest("Missing email or token.");
             }
             var idminutes = _crypto.Decrypt(emailtoken);
@@ -234,6 +235,7 @@ namespace MyWebApi.Controllers
                                 <p><strong>O σύνδεσμος επιβεβαίωσης έχει λήξει.</strong></p>";
 
                 response = rawHtml.Replace("{bodytext}", bodytext);
+                ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), r, from_catch_block: false);
                 return Content(response, "text/html; charset=utf-8");
 
             }
