@@ -170,5 +170,59 @@ namespace MyWebApi.Tests
             Assert.Equal(HttpStatusCode.InternalServerError, answer.StatusCode);
             Assert.Equal(true, scalar("select fromcatch from requestlog where id > $1 and respcode = 500", last));
         }
+
+        [Fact]
+        public async Task install_refusals_store_no_key()
+        {
+            var (number, id) = add_sn();
+            var (expired, expired_id) = add_sn(DateTime.Today.AddDays(-1));
+            foreach (var (body, msg) in new (object, string)[]
+            {
+                (new { Serialnum = "T-unknown", Pin = pin(id), Vatno = vatno }, "SN not found"),
+                (new { Serialnum = number, Pin = pin(id) + 1, Vatno = vatno }, "Pin not match"),
+                (new { Serialnum = number, Pin = pin(id), Vatno = "011111111" }, "VatNo mismatch"),
+                (new { Serialnum = expired, Pin = pin(expired_id), Vatno = vatno }, "SN expired")
+            })
+            {
+                var answer = await send(HttpMethod.Post, "/install", body);
+                Assert.False((bool)answer["Valid"]);
+                Assert.Equal(msg, (string)answer["Msg"]);
+            }
+            Assert.Equal(0L, scalar("select count(installkey) from sn where id in ($1, $2)", id, expired_id));
+        }
+
+        [Fact]
+        public async Task gettoken_refusals()
+        {
+            string installkey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+            var (number, id) = add_sn(installkey: installkey);
+            var (expired, _) = add_sn(DateTime.Today.AddDays(-1), installkey);
+            var wrong_session = await gettoken(number, installkey, null, "wrong");
+            Assert.True((bool)wrong_session["Error"]);
+            Assert.Equal(session_key(number, installkey, null), (string)wrong_session["Sessionkey"]);
+            string other_key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+            Assert.Equal("Installkey or PrevToken not match", (string)(await gettoken(number, other_key, null))["Msg"]);
+            Assert.Equal(DBNull.Value, scalar("select token from sn where id = $1", id));
+            Assert.Equal("SN expired", (string)(await gettoken(expired, installkey, null))["Msg"]);
+        }
+
+        [Fact]
+        public async Task getpin_refusals_send_no_mail()
+        {
+            var (number, _) = add_sn();
+            Assert.Equal("VatNo mismatch", (string)(await send(HttpMethod.Get, "/getpin", new { Serialnum = number, Vatno = "011111111" }))["Msg"]);
+            Assert.Equal("SN not found", (string)(await send(HttpMethod.Get, "/getpin", new { Serialnum = "T-unknown", Vatno = vatno }))["Msg"]);
+            await Task.Delay(1000);
+            Assert.False(_factory.smtp.Pending());
+        }
+
+        [Fact]
+        public async Task emailconfirm_refuses_old_and_empty_tokens()
+        {
+            string page = await _client.GetStringAsync("/emailconfirm?emailtoken=" + email_token(4321, 3));
+            Assert.Contains("έχει λήξει", page);
+            Assert.DoesNotContain(pin(4321).ToString(), page);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _client.GetAsync("/emailconfirm?emailtoken=")).StatusCode);
+        }
     }
 }
