@@ -228,6 +228,7 @@ namespace MyWebApi.Controllers
             request.Serialnum = "#" + id.ToString();
             request.msg = emailtoken;
 
+            ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), r, from_catch_block: false);
             var timealive = DateTime.Now - new DateTime(2025, 5, 30).AddMinutes(minutes / 10);
             if (timealive.TotalMinutes > 2)
             {
@@ -235,7 +236,6 @@ namespace MyWebApi.Controllers
                                 <p><strong>O σύνδεσμος επιβεβαίωσης έχει λήξει.</strong></p>";
 
                 response = rawHtml.Replace("{bodytext}", bodytext);
-                ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), r, from_catch_block: false);
                 return Content(response, "text/html; charset=utf-8");
 
             }
@@ -244,7 +244,6 @@ namespace MyWebApi.Controllers
             bodytext = $@"Το email επιβεβαιώθηκε.
                             <p>Χρησιμοποιήστε το PIN <strong>{pin}</strong><br>για την εγκατάσταση της εφαρμογής.</p>";
             response = rawHtml.Replace("{bodytext}", bodytext);
-            ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), r, from_catch_block: false);
             return Content(response, "text/html; charset=utf-8");
 
         }
