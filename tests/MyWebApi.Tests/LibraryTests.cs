@@ -30,6 +30,12 @@ namespace MyWebApi.Tests
             Assert.False(waiting.IsCompleted);
             pool.Release(held);
             Assert.Same(held, await waiting.WaitAsync(TimeSpan.FromSeconds(5)));
+
+            // A creator that fails once leaves the pool its whole capacity
+            int made = 0;
+            var failing = new myObjectPool<object>(() => made++ == 0 ? throw new InvalidOperationException() : new object(), 0, 1);
+            Assert.Throws<InvalidOperationException>(() => failing.Acquire());
+            Assert.NotNull(await Task.Run(failing.Acquire).WaitAsync(TimeSpan.FromSeconds(5)));
         }
     }
 }

@@ -43,7 +43,15 @@ namespace Daldavik.Lib
                     if (_currentCount < _maxInstances)
                     {
                         _currentCount++;
-                        return _objectCreator();
+                        try
+                        {
+                            return _objectCreator();
+                        }
+                        catch
+                        {
+                            _currentCount--;
+                            throw;
+                        }
                     }
 
                     Monitor.Wait(_lock);

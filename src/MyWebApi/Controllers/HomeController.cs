@@ -50,7 +50,7 @@ namespace MyWebApi.Controllers
         public ObjectResult Result500AndLog(BaseRequest request, object Error)
         {
             LogRequestError(request, 500, Error);
-            return new ObjectResult(request) { StatusCode = 500 };
+            return new ObjectResult(Error) { StatusCode = 500 };
 
         }
 
