@@ -7,16 +7,10 @@ namespace MyWebApi
 {
     public static class ResponseHelper
     {
-        private static readonly JsonSerializerSettings jsonSettings = new()
-        {
-            NullValueHandling = NullValueHandling.Ignore,
-            Formatting = Formatting.None
-        };
-
         public static ContentResult OkResultAndLog(MyController controller, BaseRequest request, BaseResponse response)
         {
-            string json = JsonConvert.SerializeObject(response, jsonSettings);
-            LogRequest(controller, request.Serialnum, request.endpoint, JsonConvert.SerializeObject(request, jsonSettings), json, 200, false);
+            string json = JsonConvert.SerializeObject(response, MyController.jsonSettings);
+            LogRequest(controller, request.Serialnum, request.endpoint, JsonConvert.SerializeObject(request, MyController.jsonSettings), json, 200, false);
             return controller.Content(json, "application/json");
         }
 

@@ -250,7 +250,7 @@ namespace MyWebApi.Controllers
 
 
 
-        private static readonly JsonSerializerSettings jsonSettings = new()
+        internal static readonly JsonSerializerSettings jsonSettings = new()
         {
             NullValueHandling = NullValueHandling.Ignore,
             Formatting = Formatting.None
