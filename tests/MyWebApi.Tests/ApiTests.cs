@@ -85,7 +85,7 @@ namespace MyWebApi.Tests
                 Sessionkey = sessionkey ?? session_key(serialnum, installkey, prevToken) });
         }
 
-        // An emailconfirm token made as GAPS.md says: tenths of minutes since 2025-05-30
+        // An emailconfirm token as the mails carry it: tenths of minutes since 2025-05-30
         private string email_token(int id, int minutes_ago)
         {
             int tenths = (int)((DateTime.Now.AddMinutes(-minutes_ago) - new DateTime(2025, 5, 30)).TotalMinutes * 10);
