@@ -106,38 +106,38 @@ namespace MyWebApi.Controllers
         public ActionResult<string> gettoken([FromBody] gettoken_request request)
         {
             HttpContext.Items["_request"] = request;
-            gettoken_response r = new gettoken_response();
+            gettoken_response gettokenResponse = new gettoken_response();
             var serv = _DBServicePool.Acquire();
             try
             {
                 if (!serv.SnInfoFull(request.Serialnum, out var snInfo))
                 {
-                    r.SetError("SN not found");
-                    return ResponseHelper.OkResultAndLog(this, request, r);
+                    gettokenResponse.SetError("SN not found");
+                    return ResponseHelper.OkResultAndLog(this, request, gettokenResponse);
                 }
-                r.Assign(snInfo);
-                r.build_response(request);
-                if (r.Error && _env.IsDevelopment() && !request.IsValid(out string s))
-                    r.Sessionkey = s;
-                if (r.Error)
+                gettokenResponse.Assign(snInfo);
+                gettokenResponse.build_response(request);
+                if (gettokenResponse.Error && _env.IsDevelopment() && !request.IsValid(out string s))
+                    gettokenResponse.Sessionkey = s;
+                if (gettokenResponse.Error)
                 {
-                    return ResponseHelper.OkResultAndLog(this, request, r);
+                    return ResponseHelper.OkResultAndLog(this, request, gettokenResponse);
                 }
-                byte[] key = Convert.FromBase64String(r.Token);
+                byte[] token = Convert.FromBase64String(gettokenResponse.Token);
                 serv.DoGetToken(request.Serialnum,
-                    Base64strToBytes2(request.Installkey, nameof(request.Installkey)),
-                    Base64strToBytes2(request.Sessionkey, nameof(request.Sessionkey)),
-                    Base64strToBytes(request.PrevToken, nameof(request.PrevToken)), key, out string err);
+                    Base64strToBytesNotEmpty(request.Installkey, nameof(request.Installkey)),
+                    Base64strToBytesNotEmpty(request.Sessionkey, nameof(request.Sessionkey)),
+                    Base64strToBytes(request.PrevToken, nameof(request.PrevToken)), token, out string err);
                 if (!string.IsNullOrEmpty(err))
                 {
-                    r.SetError(err);
+                    gettokenResponse.SetError(err);
                 }
             }
             finally
             {
                 serv.Release();
             }
-            return ResponseHelper.OkResultAndLog(this, request, r);
+            return ResponseHelper.OkResultAndLog(this, request, gettokenResponse);
         }
 
 
@@ -146,8 +146,8 @@ namespace MyWebApi.Controllers
         {
             HttpContext.Items["_request"] = request;
 
-            getpin_response b = new getpin_response();
-            b.build_response(request);
+            getpin_response getpinResponse = new getpin_response();
+            getpinResponse.build_response(request);
 
             try
             {
@@ -157,21 +157,21 @@ namespace MyWebApi.Controllers
                 {
                     if (!serv.SnInfoSimple(request.Serialnum, out snInfo))
                     {
-                        b.SetError("SN not found");
-                        return ResponseHelper.OkResultAndLog(this, request, b);
+                        getpinResponse.SetError("SN not found");
+                        return ResponseHelper.OkResultAndLog(this, request, getpinResponse);
                     }
                     if (snInfo.vatno != request.Vatno)
                     {
-                        b.SetError("VatNo mismatch");
+                        getpinResponse.SetError("VatNo mismatch");
                     }
-                    b.Assign(snInfo);
+                    getpinResponse.Assign(snInfo);
                 }
                 finally
                 {
                     serv.Release();
                 }
 
-                if (!b.Error)
+                if (!getpinResponse.Error)
                 {
                     _emailSender.SendEmailInBackground(
                        new List<string> { snInfo.EmailAddr },
@@ -186,14 +186,14 @@ namespace MyWebApi.Controllers
                                 PIN: <b>{N5digitsFromInt(snInfo.Id)}</b> </p>
                                 </p>");
                 }
-                return ResponseHelper.OkResultAndLog(this, request, b);
+                return ResponseHelper.OkResultAndLog(this, request, getpinResponse);
             }
             catch (SqlException ex)
             {
                 if (ex.Number >= 100000)
                 {
-                    b.SetError(ex.Message);
-                    return ResponseHelper.OkResultAndLog(this, request, b);
+                    getpinResponse.SetError(ex.Message);
+                    return ResponseHelper.OkResultAndLog(this, request, getpinResponse);
                 }
                 throw;
             }
@@ -202,7 +202,7 @@ namespace MyWebApi.Controllers
         [HttpGet("emailconfirm")]
         public ActionResult ConfirmEmail([FromQuery] string emailtoken)
         {
-            int r = 0;
+            int respCode = 0;
             var request = new BaseRequest { endpoint = logEndpoint.emailconfirmed };
             HttpContext.Items["_request"] = request;
             string bodytext = "";
@@ -228,7 +228,7 @@ namespace MyWebApi.Controllers
             request.Serialnum = "#" + id.ToString();
             request.msg = emailtoken;
 
-            ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), r, from_catch_block: false);
+            ResponseHelper.LogRequest(this, "?", logEndpoint.emailconfirmed, emailtoken, id.ToString(), respCode, from_catch_block: false);
             var timealive = DateTime.Now - new DateTime(2025, 5, 30).AddMinutes(minutes / 10);
             if (timealive.TotalMinutes > 2)
             {
@@ -265,7 +265,7 @@ namespace MyWebApi.Controllers
                 throw new InvalidDataException($"Value of '{paramname}' is not a valid base64 string");
             return buffer;
         }
-        internal static byte[] Base64strToBytes2(string base64, string paramname)
+        internal static byte[] Base64strToBytesNotEmpty(string base64, string paramname)
         {
             var bytes = Base64strToBytes(base64, paramname);
             if (bytes == null)
